@@ -37,7 +37,7 @@ namespace ParamsToCSV
         {
             // The file is always written to the working folder and replaces any earlier
             // parameters.csv.
-            string csvPath = Directory.GetCurrentDirectory() + "\\parameters.csv";
+            string csvPath = Path.Combine(Directory.GetCurrentDirectory(), "parameters.csv");
             Console.WriteLine("Writing output file...");
 
             var linq = string.Join(Environment.NewLine, data.Select(d => $"{d.Key},{d.Value}"));
