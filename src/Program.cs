@@ -40,10 +40,16 @@ namespace ParamsToCSV
             string csvPath = Path.Combine(Directory.GetCurrentDirectory(), "parameters.csv");
             Console.WriteLine("Writing output file...");
 
-            var linq = string.Join(Environment.NewLine, data.Select(d => $"{d.Key},{d.Value}"));
+            var linq = string.Join(Environment.NewLine, data.Select(d => $"{CsvField(d.Key)},{CsvField(d.Value)}"));
             File.WriteAllText(csvPath, linq);
 
             Console.WriteLine("Complete: {0}", csvPath);
+        }
+
+        // A field holding a comma, a double quote or a line break is quoted, its quotes doubled.
+        private static string CsvField(string field)
+        {
+            return field.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? field : $"\"{field.Replace("\"", "\"\"")}\"";
         }
 
         static void Main(string[] args)
@@ -76,8 +82,8 @@ namespace ParamsToCSV
                         if (key != null && value != null)
                         {
                             // Later records overwrite earlier ones, so each name keeps its last
-                            // seen value. Values joined from repeated keys keep their commas and
-                            // are not quoted.
+                            // seen value. Values joined from repeated keys keep their commas;
+                            // OutputCsv quotes them.
                             csvData[key] = value;
                         }
                     }

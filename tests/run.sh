@@ -36,6 +36,14 @@ Complete: $tmp/parameters.csv
 check "job: parameters.csv" "id,7
 city,New York" "$(cat parameters.csv)"
 
+# CSV fields: a repeated name's joined values, an encoded comma and an encoded double quote are quoted.
+log csv.log 'id=2&x=1&x=2&q=a%2Cb+c&%22k%22=v'
+run csv.log
+check "csv: quoted fields" 'id,2
+x,"1,2"
+q,"a,b c"
+"""k""",v' "$(cat parameters.csv)"
+
 # Error paths: no argument, a path that is not .log or .txt or holds a quote, a missing file.
 run
 check "no argument" "255 Please provide a log file." "$code ${out%%$'\n'*}"
