@@ -30,7 +30,7 @@ namespace MSUtil
         {
             Match match = Regex.Match(query, "^SELECT (\\S+) from '(.*)'$");
             string field = match.Groups[1].Value;
-            string[] fields = new string[0];
+            int index = -1;
             List<string> values = new List<string>();
 
             foreach (string line in File.ReadLines(match.Groups[2].Value))
@@ -38,11 +38,10 @@ namespace MSUtil
                 if (line.StartsWith("#Fields:"))
                 {
                     // A later header, written when IIS restarts, replaces the earlier one.
-                    fields = line.Substring("#Fields:".Length).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    index = Array.IndexOf(line.Substring("#Fields:".Length).Split(' ', StringSplitOptions.RemoveEmptyEntries), field);
                 }
                 else if (!line.StartsWith("#"))
                 {
-                    int index = Array.IndexOf(fields, field);
                     if (index < 0)
                     {
                         throw new ArgumentException($"The log's #Fields does not name the field {field}.");
