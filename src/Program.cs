@@ -40,8 +40,8 @@ namespace ParamsToCSV
             string csvPath = Path.Combine(Directory.GetCurrentDirectory(), "parameters.csv");
             Console.WriteLine("Writing output file...");
 
-            var linq = string.Join(Environment.NewLine, data.Select(d => $"{CsvField(d.Key)},{CsvField(d.Value)}"));
-            File.WriteAllText(csvPath, linq);
+            var csv = string.Join(Environment.NewLine, data.Select(d => $"{CsvField(d.Key)},{CsvField(d.Value)}"));
+            File.WriteAllText(csvPath, csv);
 
             Console.WriteLine("Complete: {0}", csvPath);
         }
